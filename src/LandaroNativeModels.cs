@@ -44,3 +44,13 @@ public sealed record PhoneRuntimeState(
     bool MicrophoneMuted = false,
     bool OutputMuted = false,
     string? Error = null);
+
+public enum RegistrationPhase
+{
+    Offline
+}
+
+public enum NativeCallPhase
+{
+    Idle
+}
