@@ -19,15 +19,14 @@ namespace SIPSorcery.SIP
     {
         private readonly IPEndPoint _endPoint;
 
+        // The protocol is taken for the caller's sake; no caller reads it back, so it is not kept.
         public SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint endPoint, string channelID, string connectionID)
         {
-            Protocol = protocol;
             _endPoint = endPoint;
             ChannelID = channelID;
             ConnectionID = connectionID;
         }
 
-        public SIPProtocolsEnum Protocol { get; }
         public string ChannelID { get; set; }
         public string ConnectionID { get; set; }
 
