@@ -34,9 +34,10 @@ namespace SelmeTor.Tests
             names.AddDnsName("localhost");
             request.CertificateExtensions.Add(names.Build());
             using var signed = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllText(Path.Combine(_directory, "cert.pem"), signed.ExportCertificatePem());
+            var certificatePem = signed.ExportCertificatePem();
+            File.WriteAllText(Path.Combine(_directory, "cert.pem"), certificatePem);
             File.WriteAllText(Path.Combine(_directory, "key.pem"), key.ExportPkcs8PrivateKeyPem());
-            File.WriteAllText(TrustedCertificatePath, signed.ExportCertificatePem());
+            File.WriteAllText(TrustedCertificatePath, certificatePem);
 
             // Kamailio finds tls.cfg, and tls.cfg the key and certificate, beside the config file.
             foreach (var name in new[] { "kamailio.cfg", "tls.cfg" })
