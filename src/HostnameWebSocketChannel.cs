@@ -110,7 +110,16 @@ namespace SelmeTor
                 var client = new ClientWebSocket();
                 client.Options.AddSubProtocol("sip");
                 client.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
-                await client.ConnectAsync(_serverUri, _shutdown.Token).ConfigureAwait(false);
+                try
+                {
+                    await client.ConnectAsync(_serverUri, _shutdown.Token).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // A socket that failed to connect is never stored, so it is released here.
+                    client.Dispose();
+                    throw;
+                }
 
                 _client = client;
                 // A fresh connection ID per socket means HasConnection(string) rejects IDs issued
